@@ -16,6 +16,7 @@ sealed class TrayApp : System.Windows.Forms.ApplicationContext
     private readonly HttpClient http = new();
     private string? path, server, deviceId, key;
     private DateTime? last;
+    private DateTime? dailyRun;
     private string Config => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),"PoliceTakip","desktop.json");
 
     public TrayApp()
@@ -30,10 +31,9 @@ sealed class TrayApp : System.Windows.Forms.ApplicationContext
         menu.Items.Add("Çıkış",null,(_,_)=>Exit());
         tray.ContextMenuStrip=menu;
         timer=new System.Windows.Forms.Timer{Interval=60_000};
-        // The timer ticks every 60 seconds and the time is compared to one exact minute in Turkey
-        // time. A tick that lands in that minute runs the daily sync. If a tick is late and skips
-        // the minute, that day's sync does not run.
-        timer.Tick+=async(_,_)=>{var tr=TimeZoneInfo.ConvertTimeBySystemTimeZoneId(DateTimeOffset.UtcNow,"Turkey Standard Time");if(tr.Hour==16&&tr.Minute==59)await Sync();};
+        // The timer ticks every 60 seconds. The first tick at or after 16:59 Turkey time runs that
+        // Turkey day's sync, once.
+        timer.Tick+=async(_,_)=>{var tr=TimeZoneInfo.ConvertTimeBySystemTimeZoneId(DateTimeOffset.UtcNow,"Turkey Standard Time");if((tr.Hour>16||tr.Hour==16&&tr.Minute>=59)&&dailyRun!=tr.Date){dailyRun=tr.Date;await Sync();}};
         timer.Start();
         if(string.IsNullOrWhiteSpace(path))SelectFile();else Sync();
     }
@@ -77,9 +77,8 @@ sealed class TrayApp : System.Windows.Forms.ApplicationContext
             if(events.GetArrayLength()==0){last=DateTime.Now;SaveConfig();return;}
             Directory.CreateDirectory(path+".backups");
             // The dated copy is taken before the workbook is opened, so a failure while appending
-            // leaves the prior file recoverable. Copies made in the same second overwrite each
-            // other.
-            if(File.Exists(path))File.Copy(path,path+".backups\\"+DateTime.Now.ToString("yyyyMMdd-HHmmss")+".xlsx",true);
+            // leaves the prior file recoverable.
+            if(File.Exists(path))File.Copy(path,path+".backups\\"+DateTime.Now.ToString("yyyyMMdd-HHmmssfff")+".xlsx",true);
             using var wb=File.Exists(path)?new XLWorkbook(path):new XLWorkbook();
             foreach(var el in events.EnumerateArray())Append(wb,el.GetProperty("kind").GetString()!,el.GetProperty("payload"));
             wb.SaveAs(path);
@@ -101,11 +100,13 @@ sealed class TrayApp : System.Windows.Forms.ApplicationContext
         // Data rows start at row 2 when the sheet is empty. Otherwise they go one row after the
         // last used row.
         var row=(ws.LastRowUsed()?.RowNumber()??1)+1;var col=0;
-        // Cells are filled by position, not by header name, so each payload's property order must
-        // match the header row written from the first payload on that sheet. A value that starts
+        // Each value goes in the column whose row-1 header is its property's name; a property with
+        // no header yet gets one in the next free column of row 1. A value that starts
         // with =, +, - or @ gets a leading apostrophe so the spreadsheet keeps it as text instead
         // of reading it as a formula.
-        foreach(var prop in p.EnumerateObject()){col++;var v=prop.Value.ValueKind==JsonValueKind.String?prop.Value.GetString():prop.Value.ToString();if(prop.Name.Contains("identity",StringComparison.OrdinalIgnoreCase))v=p.GetProperty("identity_no").GetString();if(v is not null && (v.StartsWith("=")||v.StartsWith("+")||v.StartsWith("-")||v.StartsWith("@")))v="'"+v;ws.Cell(row,col).Value=v;}
+        foreach(var prop in p.EnumerateObject()){col=ws.Row(1).CellsUsed().FirstOrDefault(c=>c.GetString()==prop.Name)?.Address.ColumnNumber??0;
+            if(col==0){col=(ws.Row(1).LastCellUsed()?.Address.ColumnNumber??0)+1;ws.Cell(1,col).Value=prop.Name;}
+            var v=prop.Value.ValueKind==JsonValueKind.String?prop.Value.GetString():prop.Value.ToString();if(prop.Name.Contains("identity",StringComparison.OrdinalIgnoreCase))v=p.GetProperty("identity_no").GetString();if(v is not null && (v.StartsWith("=")||v.StartsWith("+")||v.StartsWith("-")||v.StartsWith("@")))v="'"+v;ws.Cell(row,col).Value=v;}
     }
     private void Exit(){tray.Visible=false;System.Windows.Forms.Application.Exit();}
 }
