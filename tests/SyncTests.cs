@@ -83,4 +83,28 @@ public class SyncTests
         Assert.Equal(JsonValueKind.Null, Settings().GetProperty("Last").ValueKind);
         Assert.Equal(1, server.Pending);
     }
+
+    [Fact]
+    public void StartWithNoWorkbookAsksForItAndTheSettingsThenSyncs()
+    {
+        server.Add("payments", new { amount = 10 });
+        var answers = new Queue<string>(new[] { Book, url, "dev1", "k" });
+        Form answered = null;
+        using var timer = new System.Windows.Forms.Timer { Interval = 100 };
+        timer.Tick += (_, _) =>
+        {
+            var form = Application.OpenForms.Cast<Form>().LastOrDefault();
+            if (form == null || form == answered || answers.Count == 0) return;
+            answered = form;
+            Controls(form).First(c => c is TextBox || c is ComboBox { DropDownStyle: ComboBoxStyle.DropDown }).Text = answers.Dequeue();
+            form.AcceptButton.PerformClick();
+        };
+        timer.Start();
+        Synced(new TrayApp());
+        var s = Settings();
+        Assert.Equal(new[] { Book, url, "dev1", "k" }, new[] { "Path", "Server", "DeviceId", "Key" }.Select(n => s.GetProperty(n).GetString()));
+        Assert.Equal(new[] { "10" }, Row("Tahsilatlar", 2));
+    }
+
+    private static IEnumerable<Control> Controls(Control c) => c.Controls.Cast<Control>().SelectMany(x => Controls(x).Prepend(x));
 }
