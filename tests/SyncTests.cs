@@ -75,6 +75,19 @@ public class SyncTests
     }
 
     [Fact]
+    public void EachValueGoesUnderItsOwnHeaderAndEachSyncKeepsItsOwnCopy()
+    {
+        server.Add("claims", new { claim_no = "H1", amount = 5 });
+        server.Add("claims", new { amount = 7, status = "Açık", claim_no = "H2" });
+        var app = Start("k");
+        Assert.Equal(new[] { "claim_no", "amount", "status" }, Row("Hasar Dosyaları", 1));
+        Assert.Equal(new[] { "H1", "5", "" }, Row("Hasar Dosyaları", 2));
+        Assert.Equal(new[] { "H2", "7", "Açık" }, Row("Hasar Dosyaları", 3));
+        for (var i = 0; i < 2; i++) { server.Add("claims", new { claim_no = "H" + i }); Click(app, "Şimdi senkronize et"); }
+        Assert.Equal(2, Directory.GetFiles(Book + ".backups").Length);
+    }
+
+    [Fact]
     public void AWrongKeyLeavesNoWorkbookAndNoLast()
     {
         server.Add("customers", new { name = "Ayşe" });
