@@ -17,6 +17,7 @@ sealed class TrayApp : System.Windows.Forms.ApplicationContext
     private string? path, server, deviceId, key;
     private DateTime? last;
     private DateTime? dailyRun;
+    private bool syncing;
     private string Config => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),"PoliceTakip","desktop.json");
 
     public TrayApp()
@@ -65,6 +66,8 @@ sealed class TrayApp : System.Windows.Forms.ApplicationContext
     {
         // Sync does nothing until path, server and key are set. The device id may be empty.
         if(string.IsNullOrWhiteSpace(path)||string.IsNullOrWhiteSpace(server)||string.IsNullOrWhiteSpace(key))return;
+        // A sync that starts while another is still running does nothing.
+        if(syncing)return;syncing=true;
         try
         {
             using var req=new HttpRequestMessage(HttpMethod.Get,server.TrimEnd('/')+"/api/v1/desktop-backup/sync?stream_id="+Uri.EscapeDataString(deviceId??""));
@@ -90,6 +93,7 @@ sealed class TrayApp : System.Windows.Forms.ApplicationContext
             tray.ShowBalloonTip(3000,"Poliçe Takip","Senkronizasyon tamamlandı.",System.Windows.Forms.ToolTipIcon.Info);
         }
         catch(Exception){tray.ShowBalloonTip(4000,"Poliçe Takip","Senkronizasyon daha sonra yeniden denenecek.",System.Windows.Forms.ToolTipIcon.Warning);}
+        finally{syncing=false;}
     }
     static void Append(XLWorkbook wb,string kind,JsonElement p)
     {

@@ -45,7 +45,7 @@ public class SyncTests
         Assert.True(shown);
     }
 
-    private static void Click(TrayApp app, string item) => Synced(app, () => Field<NotifyIcon>(app, "tray").ContextMenuStrip.Items.Cast<ToolStripItem>().First(i => i.Text == item).PerformClick());
+    private static void Click(TrayApp app, string item, int times = 1) => Synced(app, () => { for (var i = 0; i < times; i++) Field<NotifyIcon>(app, "tray").ContextMenuStrip.Items.Cast<ToolStripItem>().First(i => i.Text == item).PerformClick(); });
 
     private JsonElement Settings() => JsonDocument.Parse(ProtectedData.Unprotect(File.ReadAllBytes(Config), null, DataProtectionScope.CurrentUser)).RootElement;
 
@@ -68,9 +68,12 @@ public class SyncTests
         Assert.Equal(0, server.Pending);
         Assert.Equal(JsonValueKind.String, Settings().GetProperty("Last").ValueKind);
 
+        // A second click while the first sync waits on the server appends nothing more.
         server.Add("customers", new { name = "Çağrı", identity_no = "2" });
-        Click(app, "Şimdi senkronize et");
+        Click(app, "Şimdi senkronize et", 2);
+        for (var end = DateTime.Now.AddSeconds(1); DateTime.Now < end; Thread.Sleep(10)) Application.DoEvents();
         Assert.Equal(new[] { "Çağrı", "2" }, Row("Müşteriler", 3));
+        Assert.Equal(new[] { "", "" }, Row("Müşteriler", 4));
         Assert.Single(Directory.GetFiles(Book + ".backups"));
     }
 
