@@ -45,7 +45,7 @@ public class SyncTests
         Assert.True(shown);
     }
 
-    private static void Click(TrayApp app, string item, int times = 1) => Synced(app, () => { for (var i = 0; i < times; i++) Field<NotifyIcon>(app, "tray").ContextMenuStrip.Items.Cast<ToolStripItem>().First(i => i.Text == item).PerformClick(); });
+    private static void Click(TrayApp app, string item, int times = 1) => Synced(app, () => { var menuItem = Field<NotifyIcon>(app, "tray").ContextMenuStrip.Items.Cast<ToolStripItem>().First(i => i.Text == item); for (var n = 0; n < times; n++) menuItem.PerformClick(); });
 
     private JsonElement Settings() => JsonDocument.Parse(ProtectedData.Unprotect(File.ReadAllBytes(Config), null, DataProtectionScope.CurrentUser)).RootElement;
 
